@@ -109,7 +109,7 @@ return {0, count, retry}";
         var result = (RedisResult[])await database.ScriptEvaluateAsync(
             FixedWindowScript,
             new RedisKey[] { windowKey },
-            new RedisValue[] { windowMilliseconds });
+            new RedisValue[] { (windowStart + 1) * windowMilliseconds - nowMilliseconds });
 
         var count = (long)result[0];
         var ttlMilliseconds = (long)result[1];
