@@ -57,7 +57,7 @@ public sealed class InMemoryRateLimitStore : IRateLimitStore
             return RateLimitDecision.Allowed(rule.PermitLimit, rule.PermitLimit - count);
         }
 
-        return Rejected(rule, (window + 1) * windowMilliseconds - nowMilliseconds);
+        return Rejected(rule, (window + 1) * windowMilliseconds - nowMilliseconds, windowMilliseconds);
     }
 
     private static RateLimitDecision AcquireSliding(
@@ -81,15 +81,14 @@ public sealed class InMemoryRateLimitStore : IRateLimitStore
             return RateLimitDecision.Allowed(rule.PermitLimit, rule.PermitLimit - calls.Count);
         }
 
-        return Rejected(rule, windowMilliseconds - (nowMilliseconds - calls.Peek()));
+        return Rejected(rule, windowMilliseconds - (nowMilliseconds - calls.Peek()), windowMilliseconds);
     }
 
-    private static RateLimitDecision Rejected(RateLimitRule rule, long retryMilliseconds) => new(
+    private static RateLimitDecision Rejected(RateLimitRule rule, long retryMilliseconds, long windowMilliseconds) => new(
         isAllowed: false,
         limit: rule.PermitLimit,
         remaining: 0,
-        // Rounds up and never returns under 1, e.g. 1200 ms gives 2.
-        retryAfterSeconds: Math.Max(1, (int)Math.Ceiling(retryMilliseconds / 1000d)));
+        retryAfterSeconds: RedisRateLimitStore.ToRetryAfterSeconds(retryMilliseconds, windowMilliseconds));
 
     /// <summary>The counter of one partition: the fixed window's number and count, the sliding window's calls.</summary>
     private sealed class Partition

@@ -161,7 +161,7 @@ return {0, count, retry}";
             retryAfterSeconds: ToRetryAfterSeconds((long)result[2], windowMilliseconds));
     }
 
-    private static int ToRetryAfterSeconds(long milliseconds, long windowMilliseconds)
+    internal static int ToRetryAfterSeconds(long milliseconds, long windowMilliseconds)
     {
         // A missing or non-positive TTL falls back to a full window.
         var remainingMilliseconds = milliseconds > 0 ? milliseconds : windowMilliseconds;
