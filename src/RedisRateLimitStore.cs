@@ -13,7 +13,7 @@ namespace ObvaRen.RateLimiting;
 public sealed class RedisRateLimitStore : IRateLimitStore, IDisposable
 {
     /// <summary>
-    /// PEXPIRE only on the first INCR keeps the expiry fixed to the window's start, so later calls
+    /// PEXPIRE only on the first INCR keeps the expiry fixed to the window's end, so later calls
     /// cannot extend it.
     /// </summary>
     private const string FixedWindowScript = @"
