@@ -68,7 +68,8 @@ public abstract class RateLimitStoreCases
             Assert.True((await Acquire(key, rule)).IsAllowed);
         }
 
-        await Task.Delay(1000);
+        // 1.1 s, not 1 s: a timer may fire a millisecond early against the wall clock.
+        await Task.Delay(1100);
 
         for (var i = 0; i < 3; i++)
         {
