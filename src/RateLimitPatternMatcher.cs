@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Text;
 using System.Text.RegularExpressions;
 
 namespace ObvaRen.RateLimiting;
@@ -69,7 +70,7 @@ internal static class RateLimitPatternMatcher
 
     private static Regex ToRegex(string pattern)
     {
-        var builder = new System.Text.StringBuilder("^");
+        var builder = new StringBuilder("^");
 
         foreach (var ch in pattern)
         {

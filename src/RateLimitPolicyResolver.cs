@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using Microsoft.AspNetCore.Mvc.Abstractions;
 using Microsoft.AspNetCore.Mvc.Controllers;
 using Microsoft.Extensions.Logging;
@@ -162,11 +163,11 @@ public sealed class RateLimitPolicyResolver : IRateLimitPolicyResolver
     /// Every configured level that applies to this action, most specific first. The first value of
     /// each field found walking this order wins, so a level that leaves a field unset hands it down.
     /// </summary>
-    private System.Collections.Generic.List<Layer> CollectLayers(
+    private List<Layer> CollectLayers(
         RateLimitActionMetadata metadata,
         GroupMatch? group)
     {
-        var layers = new System.Collections.Generic.List<Layer>(8);
+        var layers = new List<Layer>(8);
 
         // Levels are appended in RateLimitMatchLevel order; FirstValue relies on this order for
         // precedence.
@@ -310,7 +311,7 @@ public sealed class RateLimitPolicyResolver : IRateLimitPolicyResolver
             metadata.EndpointKey, metadata.DeclaredGroup);
 
     private static bool TryGet(
-        System.Collections.Generic.Dictionary<string, RateLimitEndpointOptions>? source,
+        Dictionary<string, RateLimitEndpointOptions>? source,
         string? key,
         out RateLimitEndpointOptions? value)
     {
@@ -323,8 +324,8 @@ public sealed class RateLimitPolicyResolver : IRateLimitPolicyResolver
 
     /// <summary>First non-null value from the most specific level that sets it.</summary>
     private static TValue? FirstValue<TValue>(
-        System.Collections.Generic.List<Layer> layers,
-        System.Func<RateLimitEndpointOptions, TValue?> selector) where TValue : struct
+        List<Layer> layers,
+        Func<RateLimitEndpointOptions, TValue?> selector) where TValue : struct
     {
         for (var i = 0; i < layers.Count; i++)
         {
