@@ -102,14 +102,14 @@ return {0, count, retry}";
     {
         // Integer division numbers windows from the epoch, e.g. now 125000 with window 60000 gives
         // window 2, so all pods share one key per window.
-        var windowStart = nowMilliseconds / windowMilliseconds;
+        var window = nowMilliseconds / windowMilliseconds;
         var windowKey = partitionKey + ":"
-            + windowStart.ToString(CultureInfo.InvariantCulture);
+            + window.ToString(CultureInfo.InvariantCulture);
 
         var result = (RedisResult[])await database.ScriptEvaluateAsync(
             FixedWindowScript,
             new RedisKey[] { windowKey },
-            new RedisValue[] { (windowStart + 1) * windowMilliseconds - nowMilliseconds });
+            new RedisValue[] { (window + 1) * windowMilliseconds - nowMilliseconds });
 
         var count = (long)result[0];
         var ttlMilliseconds = (long)result[1];
