@@ -76,9 +76,7 @@ public sealed class RateLimitPolicyResolver : IRateLimitPolicyResolver
         }
 
         // The most specific level that sets Enabled decides; false turns the limit off.
-        var disabled = FirstValue(layers, static options => options.Enabled) == false;
-
-        if (disabled)
+        if (FirstValue(layers, static options => options.Enabled) == false)
         {
             _logger.LogDebug(
                 "Rate limiting is disabled for {RateLimitEndpoint} by configuration.",
